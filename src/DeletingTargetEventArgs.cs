@@ -2,6 +2,8 @@ namespace SimTargetManagement.Core
 {
     using System;
 
+    public delegate void DeletingTargetEventHandler(object sender, DeletingTargetEventArgs e);
+
     /// <summary>
     /// Handlers set Cancel to true to stop the target being deleted, and Message can carry the
     /// reason back to the caller.

@@ -61,7 +61,9 @@ namespace SimTargetManagement.Core
                     // if the load fails, return a new settings object
                     try
                     {
-                        doc.Load(settingsPath);
+                        // Read through File: Mono loads a path given to doc.Load as a URI, and
+                        // so turns the backslashes that _appDataPath holds into separators.
+                        doc.LoadXml(File.ReadAllText(settingsPath));
                         settings.FromXml(doc.DocumentElement);
                     }
                     catch (XmlException)
@@ -154,7 +156,7 @@ namespace SimTargetManagement.Core
             {
                 try
                 {
-                    doc.Load(settingsPath);
+                    doc.LoadXml(File.ReadAllText(settingsPath));
                 }
                 catch
                 {

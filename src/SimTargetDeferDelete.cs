@@ -5,6 +5,8 @@ using Common.FileSystemUtilities;
 
 namespace SimTargetManagement.Core
 {
+    public delegate void FinishDeleteTargetDelegate(int index, DirectoryInfo[] directories);
+
     public class SimTargetDeferDelete
     {
         [System.Runtime.InteropServices.DllImport("kernel32.dll", EntryPoint = "MoveFileExA", CharSet = System.Runtime.InteropServices.CharSet.Ansi, SetLastError = true, BestFitMapping = false, ThrowOnUnmappableChar = true)]
