@@ -136,18 +136,19 @@ namespace SimTargetManagement.Core.Tests
         }
 
         [Fact]
-        public void FinishDeletesRemovesDeleteFoldersBesideTheTargets()
+        public void DeferDeleteThenFinishDeletesLeavesNeitherTheFolderNorItsDeleteTwin()
         {
             using (Repository repository = new Repository())
             {
                 repository.Create("Kept");
-                string old = Path.Combine(repository.Targets, "Old.delete");
-                Directory.CreateDirectory(Path.Combine(old, "fs"));
-                File.WriteAllText(Path.Combine(old, "fs", "data.txt"), "data");
+                string gone = repository.Create("Gone").DirectoryPath;
+                File.WriteAllText(Path.Combine(gone, "fs", "data.txt"), "data");
+                SimTargetDeferDelete.DeferDelete(gone);
                 new SimTargetDeferDelete().FinishDeletes();
-                for (int i = 0; i < 100 && Directory.Exists(old); i++)
+                for (int i = 0; i < 100 && Directory.Exists(gone + ".delete"); i++)
                     Thread.Sleep(100);
-                Assert.False(Directory.Exists(old));
+                Assert.False(Directory.Exists(gone));
+                Assert.False(Directory.Exists(gone + ".delete"));
                 Assert.True(Directory.Exists(Path.Combine(repository.Targets, "Kept")));
             }
         }
