@@ -174,15 +174,6 @@ namespace SimTargetManagement.Core
 
             ChannelServices.RegisterChannel(_channel, false);
 
-            // Register the type as a service.
-            string wellKnownTypeName = @"TargetController";
-            WellKnownObjectMode wellKnownTypeMode = WellKnownObjectMode.Singleton;
-
-            var entry = new WellKnownServiceTypeEntry(typeof(ITargetController), wellKnownTypeName,
-                wellKnownTypeMode);
-
-            RemotingConfiguration.RegisterWellKnownServiceType(entry);
-
             // Make our interface marshalle-able.
             _service = RemotingServices.Marshal(this, @"TargetController");
 
