@@ -93,6 +93,20 @@ namespace SimTargetManagement.Core.Tests
         }
 
         [Fact]
+        public void UpdateTargetsStatusSetsTargetsWithNoExecutorToNotConnected()
+        {
+            using (Repository repository = new Repository())
+            {
+                SimTarget initialized = repository.Create("One");
+                SimTarget idle = repository.Create("Two");
+                initialized.SimTargetStatus = TargetStatus.TargetInitialized;
+                SimTargetManager.UpdateTargetsStatus(new[] { initialized, idle });
+                Assert.Equal(TargetStatus.TargetNotConnected, initialized.SimTargetStatus);
+                Assert.Equal(TargetStatus.TargetNotConnected, idle.SimTargetStatus);
+            }
+        }
+
+        [Fact]
         public void OpenRefusesBrokenTargetsAndSaveKeepsUnmanagedElements()
         {
             using (Repository repository = new Repository())
