@@ -67,10 +67,11 @@ namespace SimTargetManagement.Core
         void TargetPluginPropertyUpdateReceived(object sender, PluginPropertyChangedEventArgs eventArgs)
         {
             // Every update from the target is passed on without filtering by ProxyID, so
-            // subscribers receive other plugins' changes too. Copy the field to a local before the
-            // null check if handlers can be removed concurrently.
-            if(_pluginPropertyUpdateEventHandler != null)
-                _pluginPropertyUpdateEventHandler(sender, eventArgs);
+            // subscribers receive other plugins' changes too. The field is copied to a local
+            // because handlers can be removed concurrently.
+            PluginPropertyUpdateEventHandler handler = _pluginPropertyUpdateEventHandler;
+            if(handler != null)
+                handler(sender, eventArgs);
         }
     }
 }

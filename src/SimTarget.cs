@@ -478,9 +478,8 @@ namespace SimTargetManagement.Core
                     {
                         mainmodulename = GetProcessMainModuleName(process);
                         {
-                            // The executor path is compared without regard to case, but the DLL
-                            // path below is compared exactly, so a difference in case there means
-                            // no match.
+                            // Both the executor path and the DLL path below are compared without
+                            // regard to case.
                             if (mainmodulename != null &&
                                  mainmodulename.ToLower() == executorname.ToLower())
                             {
@@ -488,7 +487,7 @@ namespace SimTargetManagement.Core
                                 {
                                     // The DLL path is what tells apart several executors started
                                     // from the same install.
-                                    if (module.FileName == (DeviceProfile.TargetDllPath))
+                                    if (string.Compare(module.FileName, DeviceProfile.TargetDllPath, true) == 0)
                                     {
                                         OnStatusUpdated(new GenericMessageEventArgs(string.Format("Found process {0}", process.Id.ToString())));
                                         _process = process;
@@ -610,6 +609,7 @@ namespace SimTargetManagement.Core
                     OnStatusUpdated(new GenericMessageEventArgs("Starting target"));
                     p.Start();
                     p.Exited += new EventHandler(OnTargetExited);
+                    Process launched = p;
                     DateTime start = DateTime.Now;
                     // The started process is not used directly; the loop waits until GetProcess
                     // finds it with the target DLL loaded, which confirms that the executor picked
@@ -620,8 +620,11 @@ namespace SimTargetManagement.Core
                         if (DateTime.Now.Subtract(start).TotalMilliseconds >= timeout)
                         {
                             OnStatusUpdated(new GenericMessageEventArgs("Unable to find target process"));
-                            // On timeout the launched process is left running and _launchedTarget
-                            // stays unchanged.
+                            // On timeout the launched process is ended and _launchedTarget stays
+                            // unchanged.
+                            launched.Exited -= new EventHandler(OnTargetExited);
+                            if (!launched.HasExited)
+                                launched.Kill();
                             return false;
                         }
                         Thread.Sleep(100);
@@ -700,10 +703,9 @@ namespace SimTargetManagement.Core
                 }
                 else
                 {
-                    // Each pass adds another Exited handler. Because they are added as new
-                    // delegates, repeated passes or calls can make OnTargetExited run more than
-                    // once.
+                    // The handler is removed first, so repeated passes or calls attach it once.
                     p.EnableRaisingEvents = true;
+                    p.Exited -= new EventHandler(OnTargetExited);
                     p.Exited += new EventHandler(OnTargetExited);
                     string connectionUrl = GetConnectionUrl(p.Id);
                     if (!string.IsNullOrEmpty(connectionUrl))
@@ -1333,9 +1335,9 @@ namespace SimTargetManagement.Core
             
             AutoResetEvent initEvent = new AutoResetEvent(false);
 
-            // Any status change signals the wait, not only Initialized. The status is checked
-            // again only before waiting, not after waking.
+            // Only the Initialized status signals the wait.
             TargetStatusEventHandler handler = delegate(object sender, TargetStatusEventArgs args) {
+                if (args.Status != TargetStatus.TargetInitialized) return;
                 Debug.WriteLine("Received initialization complete event.");
                 initEvent.Set(); };
 
@@ -1348,11 +1350,11 @@ namespace SimTargetManagement.Core
             {
                 Debug.WriteLine("Target is not initialized.");
                 // if there is still time remaining, wait for the event
-                Boolean eventTriggered = initEvent.WaitOne((int)(timeout - totalTime));  
+                Boolean eventTriggered = initEvent.WaitOne(Math.Max(0, (int)(timeout - totalTime)));
                 if (!eventTriggered)
                 {
                     Debug.WriteLine("Timed out waiting for initialization event.");
-                    // On timeout the handler stays subscribed to TargetStatusUpdated.
+                    TargetStatusUpdated -= handler;
                     Disconnect(timeout - (int)totalTime);
                     return false;
                 }

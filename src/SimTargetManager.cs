@@ -284,7 +284,7 @@ namespace SimTargetManagement.Core
                         {
                             foreach (System.Diagnostics.ProcessModule module in process.Modules)
                             {
-                                if (module.FileName == target.DeviceProfile.TargetDllPath)
+                                if (string.Compare(module.FileName, target.DeviceProfile.TargetDllPath, true) == 0)
                                 {
                                     target.SimTargetStatus = TargetStatus.TargetNotInitialized;
                                 }
@@ -320,7 +320,7 @@ namespace SimTargetManagement.Core
                         string tmp = process.MainWindowTitle;
                         int indexOfDash = tmp.IndexOf('-');
                         tmp = tmp.Substring(indexOfDash + 1).TrimStart(new Char[] { ' ' });
-                        if (indexOfDash > -1 && tmp.Length > indexOfDash+1) //Some more target names follow
+                        if (indexOfDash > -1 && tmp.Length > 0) //Some more target names follow
                         {
                             if (string.IsNullOrEmpty(target) || tmp.StartsWith(target))
                             {

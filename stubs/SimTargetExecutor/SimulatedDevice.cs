@@ -58,8 +58,16 @@ namespace SimTargetExecutor
             }, null, BootMilliseconds, Timeout.Infinite);
         }
 
+        /// <summary>
+        /// A device closed while it boots never initializes.
+        /// </summary>
         public void Close(bool close)
         {
+            lock (_lock)
+            {
+                if (_bootTimer != null)
+                    _bootTimer.Dispose();
+            }
             Closed.Set();
         }
 

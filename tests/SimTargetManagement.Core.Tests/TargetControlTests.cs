@@ -87,6 +87,22 @@ namespace SimTargetManagement.Core.Tests
             Assert.True(_target.WaitForInitializationToComplete(15000));
         }
 
+        /// <summary>
+        /// The device is closed as the target connects, so it never initializes; its executor's
+        /// exit reports the target not connected, which must not end the wait.
+        /// </summary>
+        [Fact]
+        public void WaitForInitializationToCompleteTimesOutWhenTheTargetExitsUninitialized()
+        {
+            _target.StatusUpdated += (sender, e) =>
+            {
+                if (e.Message == "Connection successful.")
+                    TargetControllerProxy.Connect(_target.GetConnectionUrl(_executor.Id), _target.Name).Close(true);
+            };
+            Assert.False(_target.WaitForInitializationToComplete(5000));
+            Assert.True(_executor.HasExited);
+        }
+
         [Fact]
         public void ProgramsStartRunAndEndByHandle()
         {
