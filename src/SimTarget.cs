@@ -39,9 +39,9 @@ namespace SimTargetManagement.Core
         private string _targetDllRelativePath;
         private string _fsRootRelativePath;
         private DeviceProfile _deviceProfile;
-        private const string _calTargetRepository = @"C:\Brew MP\Targets";
+        private const string _targetInfoRepository = @"C:\Brew MP\Targets";
         private Process _process = null;
-        private string _calCachedProcessId = string.Empty;
+        private string _cachedProcessId = string.Empty;
         #endregion
 
         #region Public Properties
@@ -130,8 +130,8 @@ namespace SimTargetManagement.Core
 
         /// <summary>
         /// Its not really necessary to have the platform *directory* as a key in this dictionary.
-        /// However at the c oost of another name -> dir lookup,
-        /// it means that callers to CopyPlatformFiles need as variation in their parameters, since
+        /// However at the cost of another name -> dir lookup,
+        /// it means that callers to CopyPlatformFiles need no variation in their parameters, since
         /// that is already returning directory.
         /// </summary>
         private static Dictionary<string,string> CreatePlatformDictionary(IEnumerable<PlatformManagement.Core.Platform> platforms)
@@ -154,10 +154,10 @@ namespace SimTargetManagement.Core
             PlatformManagement.Core.Platform[] platforms = PlatformManagement.Core.PlatformManager.GetPlatforms();
 
             int exactMatch = 0;
-            List<string> availablePlatform = new List<string>();
-            bool calAvailabePlatform = false;
+            List<string> availablePlatforms = new List<string>();
+            bool platformNameIsPattern = false;
             if (profile.PlatformName.Contains("*"))
-                calAvailabePlatform = true;
+                platformNameIsPattern = true;
 
             foreach (PlatformManagement.Core.Platform platform in platforms)
             {
@@ -165,7 +165,7 @@ namespace SimTargetManagement.Core
                 {
                     exactMatch++;
                 }
-                if (calAvailabePlatform)
+                if (platformNameIsPattern)
                 {
 
                     // A trailing '*' makes the profile name a prefix pattern: the star is stripped
@@ -174,7 +174,7 @@ namespace SimTargetManagement.Core
                     // name that holds '*' elsewhere still loses only its last character.
                     if (platform.Name.Contains(profile.PlatformName.Substring(0, profile.PlatformName.Length - 1)))//Remove '*' for search
                     {
-                        availablePlatform.Add(platform.Name);
+                        availablePlatforms.Add(platform.Name);
                     }
                 }
             }
@@ -186,12 +186,12 @@ namespace SimTargetManagement.Core
                 throw new ApplicationException(string.Format("The simulation target could not be created. Duplicate versions of Brew MP Platform {0} were found. Please uninstall duplicates in SDK Manager and try again.", profile.PlatformName));
             }
 
-            else if ((exactMatch == 0) && calAvailabePlatform)
+            else if ((exactMatch == 0) && platformNameIsPattern)
             {
                 MissingPlatformException me = new MissingPlatformException("Can't find exact match of the platform.");
-                foreach (var availabeleP in availablePlatform)
+                foreach (var availablePlatform in availablePlatforms)
                 {
-                    me.AvailablePlatforms.Add(availabeleP);
+                    me.AvailablePlatforms.Add(availablePlatform);
                 }
                 throw me;
             }
@@ -261,13 +261,13 @@ namespace SimTargetManagement.Core
             t._deviceProfile = profile.Copy(targetDirectory);
 
             // Copy the referenced platform files into the location on the fs: drive
-            string[] platform_names=null;
+            string[] platformNames=null;
             // However, if there is an exception in the copying, then remove the incomplete target.
-            try { platform_names = profile.CopyPlatformFiles(platformMap, targetDirectory, Path.Combine(targetDirectory, t._fsRootRelativePath)); }
+            try { platformNames = profile.CopyPlatformFiles(platformMap, targetDirectory, Path.Combine(targetDirectory, t._fsRootRelativePath)); }
             catch (Exception ex) { t.Delete(); throw ex; }
             
             // Ok, now with that, record the platforms
-            foreach (string pname in platform_names)
+            foreach (string pname in platformNames)
             {
                 foreach (PlatformManagement.Core.Platform platform in platforms)
                 {
@@ -353,8 +353,7 @@ namespace SimTargetManagement.Core
                 throw new ApplicationException("Target meta data is missing device profile meta data");
             }
 
-            SimTarget target = null;
-            target = new SimTarget();
+            SimTarget target = new SimTarget();
  
             XmlNode nameNode = doc.DocumentElement.SelectSingleNode("Name");
             if (nameNode != null)
@@ -1035,11 +1034,11 @@ namespace SimTargetManagement.Core
             // Load the document's xml if specifed
             XmlDocument doc = new XmlDocument();
             doc.XmlResolver = null;
-            if (!Directory.Exists(_calTargetRepository))
+            if (!Directory.Exists(_targetInfoRepository))
             {
                 try
                 {
-                    Directory.CreateDirectory(_calTargetRepository);
+                    Directory.CreateDirectory(_targetInfoRepository);
                 }
                 catch
                 {
@@ -1052,17 +1051,17 @@ namespace SimTargetManagement.Core
             // as the record name.
             if (id == 0) return;
 
-            _calCachedProcessId = id.ToString();
-            String xmlFile = _calCachedProcessId + ".xml";
-            String info_file_path = Path.Combine(_calTargetRepository, xmlFile);
+            _cachedProcessId = id.ToString();
+            String xmlFile = _cachedProcessId + ".xml";
+            String infoFilePath = Path.Combine(_targetInfoRepository, xmlFile);
 
             XmlNode root;
 
-            if (File.Exists(info_file_path))
+            if (File.Exists(infoFilePath))
             {
                 // If an existing record fails to load, a new root is created. Because the failed
                 // Load leaves the document empty, there is no clash with an earlier root.
-                try { doc.Load(info_file_path); }
+                try { doc.Load(infoFilePath); }
                 catch
                 {
                     root = doc.CreateNode(XmlNodeType.Element, "Target", null);
@@ -1087,7 +1086,7 @@ namespace SimTargetManagement.Core
 
             try
             {
-                doc.Save(info_file_path);
+                doc.Save(infoFilePath);
             }
             catch
             { }
@@ -1099,19 +1098,19 @@ namespace SimTargetManagement.Core
             int id = ProcessId;
             if (id > 0)
             {
-                _calCachedProcessId = id.ToString();
+                _cachedProcessId = id.ToString();
             }
-            if (string.IsNullOrEmpty(_calCachedProcessId))
+            if (string.IsNullOrEmpty(_cachedProcessId))
                 return;
 
-            String xmlFile = _calCachedProcessId + ".xml";
-            String info_file_path = Path.Combine(_calTargetRepository, xmlFile);
+            String xmlFile = _cachedProcessId + ".xml";
+            String infoFilePath = Path.Combine(_targetInfoRepository, xmlFile);
 
-            if (File.Exists(info_file_path))
+            if (File.Exists(infoFilePath))
             {
                 try
                 {
-                    File.Delete(info_file_path);
+                    File.Delete(infoFilePath);
                 }
                 catch
                 { }
@@ -1209,7 +1208,7 @@ namespace SimTargetManagement.Core
             if (arguments != null && arguments != string.Empty)
                 parameters = programName + ";" + arguments;
 
-            string progHandle = InvokeProxy((uint)_targetProxyId,0x0, parameters);
+            string progHandle = InvokeProxy(_targetProxyId, 0x0, parameters);
             uint ph = 0;
             try
             {
@@ -1230,7 +1229,7 @@ namespace SimTargetManagement.Core
         public bool IsProgramRunning(uint programHandle)
         {
             /* returns a bool as a string */
-            string running = InvokeProxy((uint)_targetProxyId,(uint)MethodID.CheckIfProgramIsRunning, programHandle.ToString());
+            string running = InvokeProxy(_targetProxyId, (uint)MethodID.CheckIfProgramIsRunning, programHandle.ToString());
 
             // The target replies with text, and only the exact lowercase "true" counts as running.
             if (running == "true")
@@ -1241,7 +1240,7 @@ namespace SimTargetManagement.Core
 
         public bool EndProgram(uint programHandle)
         {
-            string terminated = InvokeProxy((uint)_targetProxyId, (uint)MethodID.TerminateProgram, programHandle.ToString());
+            string terminated = InvokeProxy(_targetProxyId, (uint)MethodID.TerminateProgram, programHandle.ToString());
             if (terminated == "true") return true;
             else return false;
         }
@@ -1276,7 +1275,7 @@ namespace SimTargetManagement.Core
                 clsidInParameter += flag;
             }
 
-            string running = InvokeProxy((uint)_targetProxyId, (uint)MethodID.LaunchApplet, clsidInParameter);
+            string running = InvokeProxy(_targetProxyId, (uint)MethodID.LaunchApplet, clsidInParameter);
 
             if (running == "true") return true;
             else return false;
@@ -1286,7 +1285,7 @@ namespace SimTargetManagement.Core
         {
             string clsidInParameter = clsid.ToString();
             /* returns a bool as a string */
-            string running = InvokeProxy((uint)_targetProxyId, (uint)MethodID.CheckIfAppletIsRunning, clsidInParameter);
+            string running = InvokeProxy(_targetProxyId, (uint)MethodID.CheckIfAppletIsRunning, clsidInParameter);
 
             if (running == "true") return true;
             else return false;
@@ -1304,7 +1303,7 @@ namespace SimTargetManagement.Core
                 return false;
             }
             
-            string terminated = InvokeProxy((uint)_targetProxyId, (uint)MethodID.TerminateApplet, clsid);
+            string terminated = InvokeProxy(_targetProxyId, (uint)MethodID.TerminateApplet, clsid);
             if (terminated == "true") return true;
             else return false;
         }
@@ -1362,13 +1361,13 @@ namespace SimTargetManagement.Core
 
             // unsubscribe from the TargetStatusUpdated event
             DateTime initTime = DateTime.Now;
-            int d_waitForInit = (int)initTime.Subtract(connectTime).TotalMilliseconds;
-            totalTime += d_waitForInit;
+            int waitForInitTime = (int)initTime.Subtract(connectTime).TotalMilliseconds;
+            totalTime += waitForInitTime;
             TargetStatusUpdated -= handler;
 
             Disconnect(timeout - (int)totalTime);
 
-            Debug.WriteLine(String.Format("Target is initialized ({0} ms)", d_waitForInit));
+            Debug.WriteLine(String.Format("Target is initialized ({0} ms)", waitForInitTime));
             return true;
         }
         #endregion
@@ -1393,15 +1392,12 @@ namespace SimTargetManagement.Core
                         foreach (string strProxyId in availablePlugins)
                         {
 
-                            bool bParseNoGood = false;
-                            uint uiTmp = 0;
-                            // Despite its name, bParseNoGood is true when parsing succeeds. Ids
-                            // that are not plain decimal numbers are skipped, and a repeated id
+                            uint proxyId;
+                            // Ids that are not plain decimal numbers are skipped, and a repeated id
                             // makes Add throw.
-                            bParseNoGood = UInt32.TryParse(strProxyId, NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out uiTmp);
-                            if (bParseNoGood == true)
+                            if (UInt32.TryParse(strProxyId, NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out proxyId))
                             {
-                                _simPluginProxyMap.Add(uiTmp, new SimPluginProxy(uiTmp, this));
+                                _simPluginProxyMap.Add(proxyId, new SimPluginProxy(proxyId, this));
                             }
                         }
                     }
