@@ -9,7 +9,7 @@ namespace SimTargetManagement.Core
     {     
         private SimTarget _target = null;
         private UInt32 _proxyId = 0;
-        private event PluginPropertyUpdateEventHandler _pluginPropertyUpdateEventHandler;
+        public event PluginPropertyUpdateEventHandler PluginPropertyUpdateReceived;
 
         public SimPluginProxy(UInt32 proxyId, SimTarget target)
         {
@@ -29,35 +29,6 @@ namespace SimTargetManagement.Core
             else return "Target not Initialized";
         }
 
-        public event PluginPropertyUpdateEventHandler PluginPropertyUpdateReceived
-        {
-            add
-            {
-                // Lock-free add: build the combined delegate, then swap it in only if the field
-                // still holds the delegate it was built from; otherwise retry with the newer
-                // value. Concurrent subscribers are never lost.
-                PluginPropertyUpdateEventHandler handler = _pluginPropertyUpdateEventHandler;
-                PluginPropertyUpdateEventHandler _newHandler;
-                do
-                {
-                    _newHandler = handler;
-                    PluginPropertyUpdateEventHandler _sum = (PluginPropertyUpdateEventHandler)System.Delegate.Combine(_newHandler, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref _pluginPropertyUpdateEventHandler, _sum, _newHandler);
-                } while (handler != _newHandler);
-            }
-            remove
-            {
-                PluginPropertyUpdateEventHandler handler = _pluginPropertyUpdateEventHandler;
-                PluginPropertyUpdateEventHandler _newHandler;               
-                do
-                {
-                    _newHandler = handler;
-                    PluginPropertyUpdateEventHandler _sum = (PluginPropertyUpdateEventHandler)System.Delegate.Remove(_newHandler, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref _pluginPropertyUpdateEventHandler, _sum, _newHandler);
-                } while (handler != _newHandler);
-            }
-        }
-
         public uint ProxyId
         {
             get { return _proxyId; }
@@ -67,9 +38,9 @@ namespace SimTargetManagement.Core
         void TargetPluginPropertyUpdateReceived(object sender, PluginPropertyChangedEventArgs eventArgs)
         {
             // Every update from the target is passed on without filtering by ProxyID, so
-            // subscribers receive other plugins' changes too. The field is copied to a local
+            // subscribers receive other plugins' changes too. The event is copied to a local
             // because handlers can be removed concurrently.
-            PluginPropertyUpdateEventHandler handler = _pluginPropertyUpdateEventHandler;
+            PluginPropertyUpdateEventHandler handler = PluginPropertyUpdateReceived;
             if(handler != null)
                 handler(sender, eventArgs);
         }
