@@ -43,8 +43,7 @@ namespace SimTargetManagement.Core
 		/// <include file='Doc/GenericMessageEventArgs.xml' path='doc/members/member[@name="M:GenericMessageEventArgs.InitializeLifetimeService"]/*' />
         public override object InitializeLifetimeService()
         {
-            Object lease = base.InitializeLifetimeService();
-            ILease ourLease = (ILease)lease;
+            ILease ourLease = (ILease)base.InitializeLifetimeService();
             if (ourLease.CurrentState == LeaseState.Initial)
             {
                 ourLease.InitialLeaseTime = TimeSpan.FromSeconds(10);

@@ -173,9 +173,7 @@ namespace SimTargetManagement.Core
                 doc.AppendChild(root);
             }
 
-            XmlNode docRoot = doc.DocumentElement;
-            // Passing by ref does not replace the root here; Update only adds or changes children.
-            Update(ref docRoot);
+            Update(doc.DocumentElement);
             try
             {
                 doc.Save(settingsPath);
@@ -205,7 +203,7 @@ namespace SimTargetManagement.Core
             }
         }
 
-        private void Update(ref XmlNode root)
+        private void Update(XmlNode root)
         {
             XmlNode repositoryRoot = root.SelectSingleNode(_profilesRepositoryNodeName);
             if (repositoryRoot == null)

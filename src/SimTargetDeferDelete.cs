@@ -36,7 +36,7 @@ namespace SimTargetManagement.Core
                // Flags 4 | 1 make the value 5.
                int flags = 4 | 1;  //  MOVEFILE_DELAY_UNTIL_REBOOT|MOVEFILE_REPLACE_EXISTING
 
-               int ret = MoveFileExA(targetDirectory, targetDirectory + delDirSuffix, flags);
+               MoveFileExA(targetDirectory, targetDirectory + delDirSuffix, flags);
            }
 
         }
@@ -65,11 +65,10 @@ namespace SimTargetManagement.Core
 
                 if (delDirectories.Length > 0)
                 {
-                    int idx = 0;
                     FinishDeleteTargetDelegate finishDeleteTargetDelegate = new FinishDeleteTargetDelegate(FinishDeleteTarget);
                     // The deletes run one at a time on thread-pool threads. Each finished call
                     // queues the next, and this method returns at once.
-                    finishDeleteTargetDelegate.BeginInvoke(idx, delDirectories, new AsyncCallback(DeleteCompleteCallback), null);
+                    finishDeleteTargetDelegate.BeginInvoke(0, delDirectories, new AsyncCallback(DeleteCompleteCallback), null);
                 }
             }
             catch (IOException)

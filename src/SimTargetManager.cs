@@ -271,12 +271,10 @@ namespace SimTargetManagement.Core
 
             //Enumerate all executor instances and see if any of them are connected to one of the given targets
             var processes = System.Diagnostics.Process.GetProcessesByName("SimTargetExecutor");
-            int procs = 0;
             foreach (var process in processes)
             {
                 try
                 {
-                    procs++;
                     foreach (var target in targets)
                     {
                         var executorPath = target.TargetExecutorPath;
