@@ -315,12 +315,12 @@ namespace SimTargetManagement.Core
                     if (!string.IsNullOrEmpty(process.MainModule.FileName) &&
                         Path.GetDirectoryName(process.MainModule.FileName).ToLower() == path.ToLower())
                     {
-                        string tmp = process.MainWindowTitle;
-                        int indexOfDash = tmp.IndexOf('-');
-                        tmp = tmp.Substring(indexOfDash + 1).TrimStart(new Char[] { ' ' });
-                        if (indexOfDash > -1 && tmp.Length > 0) //Some more target names follow
+                        string targetNames = process.MainWindowTitle;
+                        int indexOfDash = targetNames.IndexOf('-');
+                        targetNames = targetNames.Substring(indexOfDash + 1).TrimStart(new Char[] { ' ' });
+                        if (indexOfDash > -1 && targetNames.Length > 0) //Some more target names follow
                         {
-                            if (string.IsNullOrEmpty(target) || tmp.StartsWith(target))
+                            if (string.IsNullOrEmpty(target) || targetNames.StartsWith(target))
                             {
                                 appRelatedToTarget.Add(process.Id.ToString() + "\t" +
                                     Path.GetFileName(process.MainModule.FileName)+ "\t" +
